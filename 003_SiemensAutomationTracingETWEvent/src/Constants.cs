@@ -24,5 +24,9 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector
         /// </summary>
         internal static readonly int MaxEtlFileSize = 10; //MB
         internal static readonly string EtlFileSearchFilter = "*.etl";
+        /// <summary>
+        /// Endpoint of ITraceEventCollectorV10 on this machine.
+        /// </summary>
+        internal static readonly string ServiceAddress = "net.tcp://localhost:8733/Siemens/ETWEventCollector";
     }
 }
