@@ -23,6 +23,8 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Tests
                 TraceEventSession.WriteEvent("Test-A", "First", TraceEventLevel.Informational);
                 TraceEventSession.WriteEvent("Test-Other", "NotConfigured", TraceEventLevel.Informational);
                 TraceEventSession.WriteEvent("Test-A", "ManifestData", TraceEventLevel.Always);
+                // File names carry the time to the millisecond.
+                Thread.Sleep(10);
 
                 Assert.Equal(configuration.TraceFilePath, collector.GetCollectedTraceFilesDirectoryPath());
                 Assert.Equal(2, configuration.EtlFiles().Length);
