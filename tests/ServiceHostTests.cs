@@ -80,11 +80,11 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Tests
         public void FolderCapDeletesOldestFilesBeyondLimit()
         {
             string folder = new TestConfiguration().TraceFilePath;
-            string[] sizes = { "100", "200", "200" };
+            int[] sizes = { 100, 200, 200 };
             for (int index = 0; index < sizes.Length; index++)
             {
                 string path = Path.Combine(folder, index + ".etl");
-                File.WriteAllBytes(path, new byte[int.Parse(sizes[index])]);
+                File.WriteAllBytes(path, new byte[sizes[index]]);
                 File.SetLastWriteTime(path, DateTime.Now.AddMinutes(index));
             }
 
