@@ -49,6 +49,10 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
 
         protected override void OnStart(string[] args)
         {
+            if (m_HostBox == null)
+            {
+                throw new InvalidOperationException("Could not host " + ServiceName + "! See " + LogProvider.Log.FilePath + ".");
+            }
             m_HostBox.OpenHost();
         }
 
@@ -109,6 +113,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
             if (disposing && components != null)
             {
                 components.Dispose();
+                components = null;
                 m_FileSystemWatcher.Changed -= OnFileSizeChanged;
                 m_FileSystemWatcher.Dispose();
                 m_FileSystemWatcher = null;
@@ -119,6 +124,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
 
         private void InitializeComponent()
         {
+            components = new Container();
             ServiceName = Constants.ServiceName;
             m_FileSystemWatcher = new FileSystemWatcher(Constants.CommonApplicationDataETWEventCollectorPath, Constants.EtlFileSearchFilter);
             m_FileSystemWatcher.Changed += OnFileSizeChanged;

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
@@ -12,6 +13,11 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
     public class EventCollectorServiceInstaller : Installer
     {
         private IContainer components;
+        /// <summary>
+        /// How long installation waits for the service to reach Running or Stopped; past it,
+        /// WaitForStatus throws System.ServiceProcess.TimeoutException.
+        /// </summary>
+        private static readonly TimeSpan s_ServiceStatusTimeout = TimeSpan.FromSeconds(30);
         ServiceProcessInstaller EventCollectorServiceProcessInstaller;
         ServiceInstaller EventCollectorHostServiceInstaller;
 
@@ -36,16 +42,15 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
                 if (serviceController.Status == ServiceControllerStatus.Stopped)
                 {
                     serviceController.Start();
-                    // WaitForStatus without a timeout, so installation blocks until the service
-                    // reports Running.
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                    // A service that fails to start never reports Running, so the wait has a timeout.
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running, s_ServiceStatusTimeout);
                 }
             }
         }
 
         /// <summary>
-        /// Stops the service before its registration is removed and waits without a timeout until
-        /// it is stopped.
+        /// Stops the service before its registration is removed and waits, at most
+        /// s_ServiceStatusTimeout, until it is stopped.
         /// </summary>
         private void EventCollectorServiceInstaller_BeforeUninstall(object sender, InstallEventArgs e)
         {
@@ -54,7 +59,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
                 if (serviceController.Status == ServiceControllerStatus.Running)
                 {
                     serviceController.Stop();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, s_ServiceStatusTimeout);
                 }
             }
         }
@@ -70,12 +75,14 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
                 EventCollectorHostServiceInstaller.Dispose();
                 EventCollectorHostServiceInstaller = null;
                 components.Dispose();
+                components = null;
             }
             base.Dispose(disposing);
         }
 
         private void InitializeComponent()
         {
+            this.components = new Container();
             this.EventCollectorServiceProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
             this.EventCollectorHostServiceInstaller = new System.ServiceProcess.ServiceInstaller();
             // 

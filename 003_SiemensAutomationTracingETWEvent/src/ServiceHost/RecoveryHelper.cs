@@ -238,11 +238,10 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
 
         private void DisposeHandles()
         {
-            if (m_ServiceHandle == null || m_ServiceHandle.IsInvalid)
+            if (m_ServiceHandle != null && !m_ServiceHandle.IsInvalid)
             {
-                return;
+                m_ServiceHandle.Dispose();
             }
-            m_ServiceHandle.Dispose();
             if (m_ServiceManagerHandle == null || m_ServiceManagerHandle.IsInvalid)
             {
                 return;

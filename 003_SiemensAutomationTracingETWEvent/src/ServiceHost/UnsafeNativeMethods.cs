@@ -67,7 +67,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
             public IntPtr lpsaActions;
         }
 
-        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2", SetLastError = true)]
+        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern bool ChangeServiceFailureActions(IntPtr hService, int dwInfoLevel, [MarshalAs(UnmanagedType.Struct)] ref SERVICE_FAILURE_ACTIONS lpInfo);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]

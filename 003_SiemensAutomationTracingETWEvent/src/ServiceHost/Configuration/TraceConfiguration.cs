@@ -76,8 +76,9 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost.Configuratio
                         XName metaEventSourceName = XName.Get("EventSource", Constants.MetaNamespaceName);
 
                         // Only EventSource children of the root's EventSources element in the meta
-                        // namespace are read; elements outside that namespace are ignored.
-                        IEnumerable<XElement> metaEventSources = document.Root.Element(metaEventSourcesName).Elements(metaEventSourceName);
+                        // namespace are read; elements outside that namespace are ignored, and a
+                        // file without that element adds no source.
+                        IEnumerable<XElement> metaEventSources = document.Root.Element(metaEventSourcesName)?.Elements(metaEventSourceName) ?? Enumerable.Empty<XElement>();
 
                         foreach (XElement element in metaEventSources)
                         {
