@@ -48,7 +48,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Logic
                         Session.DisableProvider(provider);
                     }
 
-                    ((TraceEventDispatcher)Session.Source).Dynamic.All -= OnDynamicAll;
+                    Session.Source.Dynamic.All -= OnDynamicAll;
                 }
             }
 
@@ -66,16 +66,16 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Logic
         }
 
         private void OnDynamicAll(
-            TraceEvent obj)
+            TraceEvent traceEvent)
         {
-            if (IsRelevantEvent(obj) == false)
+            if (IsRelevantEvent(traceEvent) == false)
             {
                 return;
             }
 
             // The event is cloned because TraceEvent objects are reused by the source after the
             // callback returns.
-            TraceEventAddedEvent?.Invoke(this, new TraceEventAddedEventArgs(obj.Clone()));
+            TraceEventAddedEvent?.Invoke(this, new TraceEventAddedEventArgs(traceEvent.Clone()));
         }
 
         private bool IsRelevantEvent(

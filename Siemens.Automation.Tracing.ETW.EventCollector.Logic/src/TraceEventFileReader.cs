@@ -29,7 +29,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Logic
                 throw new ArgumentException("File must exist.", nameof(etlFileName));
             }
 
-            m_EtlFilNames.Add(etlFileName);
+            m_EtlFileNames.Add(etlFileName);
             // Reads every file once up front to learn the providers; large files make construction
             // slow.
             ContributingProviders = GetContributingProviderNames();
@@ -51,7 +51,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Logic
 
             // An empty list is accepted here and is not checked for existence, unlike the
             // single-file constructor.
-            m_EtlFilNames = etlFileNames.ToList();
+            m_EtlFileNames = etlFileNames.ToList();
             ContributingProviders = GetContributingProviderNames();
         }
 
@@ -86,7 +86,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Logic
         {
             // The source is disposed only after Process has finished, which is safe because the
             // list holds clones.
-            using (var traceEventSource = new ETWTraceEventSource(m_EtlFilNames))
+            using (var traceEventSource = new ETWTraceEventSource(m_EtlFileNames))
             {
                 IList<TraceEvent> traceEventList = new List<TraceEvent>();
 
@@ -112,6 +112,6 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.Logic
             return traceEvent.EventName != "ManifestData";
         }
 
-        private IList<string> m_EtlFilNames = new List<string>();
+        private IList<string> m_EtlFileNames = new List<string>();
     }
 }

@@ -83,11 +83,11 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
 
         private void SetRecoveryActions(RecoverAction firstFailureAction, RecoverAction secondFailureAction, RecoverAction thirdFailureAction)
         {
-            const int NoAction = 0;
+            const int NoDelay = 0;
             const int NumberOfActionCount = 3;
             // Three SC_ACTION records of (type, delay), each with a zero delay in milliseconds;
             // Restart, Restart, None gives {1, 0, 1, 0, 0, 0}.
-            int[] actionCommands = new int[NumberOfActionCount * 2] { (int)firstFailureAction, NoAction, (int)secondFailureAction, NoAction, (int)thirdFailureAction, NoAction };
+            int[] actionCommands = new int[NumberOfActionCount * 2] { (int)firstFailureAction, NoDelay, (int)secondFailureAction, NoDelay, (int)thirdFailureAction, NoDelay };
             // 3 * sizeof(SC_ACTION) = 3 * 8 = 24 bytes, exactly the six ints copied below.
             IntPtr lpAction = AllocateMemory(NumberOfActionCount * Marshal.SizeOf<UnsafeNativeMethods.SC_ACTION>());
             if (lpAction == IntPtr.Zero)

@@ -8,7 +8,6 @@ using System.Xml.Schema;
 using Microsoft.Diagnostics.Tracing;
 using Siemens.Automation.Tracing.ETW.EventCollector.Communication.Logging;
 using Siemens.Automation.Tracing.ETW.EventCollector.Logic;
-using TracingEventLevel = Microsoft.Diagnostics.Tracing.TraceEventLevel;
 
 
 namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost.Configuration
@@ -115,12 +114,12 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost.Configuratio
             return element.Attribute("name")?.Value;
         }
 
-        private TracingEventLevel GetTraceEventLevel(XElement element)
+        private TraceEventLevel GetTraceEventLevel(XElement element)
         {
             // A missing or unparsable eventLevel means Verbose; TryParse is case-sensitive and
             // also accepts numbers such as "4".
-            if (!Enum.TryParse(element.Attribute("eventLevel")?.Value, out TracingEventLevel level))
-                level = TracingEventLevel.Verbose;
+            if (!Enum.TryParse(element.Attribute("eventLevel")?.Value, out TraceEventLevel level))
+                level = TraceEventLevel.Verbose;
             return level;
         }
     }
