@@ -43,9 +43,9 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
         private TracingServiceHostBox m_HostBox;
         private const string s_SessionNamePattern = "Siemens.Automation.Diagnostics.Tracing.EventCollector.FileSession.";
         /// <summary>
-        /// 471859200 bytes = 450 * 1024 * 1024, i.e. 450 MB in total for *.etl files.
+        /// 450 MB in total for *.etl files.
         /// </summary>
-        private const int MaximumTracingFolderSize = 471859200;
+        private const int MaximumTracingFolderSize = 450 * 1024 * 1024;
 
         protected override void OnStart(string[] args)
         {

@@ -17,10 +17,7 @@ namespace Siemens.Automation.Tracing.ETW.EventCollector.ServiceHost
 {
     internal static class UnsafeNativeMethods
     {
-        /// <summary>
-        /// 0xF0000.
-        /// </summary>
-        internal const int STANDARD_RIGHTS_REQUIRED = 983040;
+        internal const int STANDARD_RIGHTS_REQUIRED = 0xF0000;
         internal const int SERVICE_NO_CHANGE = -1;//magic number indicating we should not touch this setting
         /// <summary>
         /// Info level for ChangeServiceConfig2 and QueryServiceConfig2 that selects
